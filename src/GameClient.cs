@@ -46,7 +46,7 @@ internal sealed class GameClient : Form
         menu = new MenuStrip();
         status = new StatusStrip();
         connection = new ToolStripStatusLabel("Connecting to game server...");
-        address = new ToolStripStatusLabel("https://game-server.example");
+        address = new ToolStripStatusLabel(Program.ServerAddress);
         reconnect = new ToolStripDropDownButton("Reconnect");
         pulse = new Timer();
         http = new HttpClient();
@@ -249,7 +249,7 @@ internal sealed class GameClient : Form
                 // The existing query and fragment are kept after the marker. For "/?x=1#home" this
                 // gives "client.html?app=desktop&x=1#home"; with no query, Length is 0 and nothing
                 // is appended.
-                string address = "https://game-server.example/client.html?app=desktop" + (parsed.Query.Length > 1 ? "&" + parsed.Query.Substring(1) : "") + parsed.Fragment;
+                string address = Program.ServerAddress + "/client.html?app=desktop" + (parsed.Query.Length > 1 ? "&" + parsed.Query.Substring(1) : "") + parsed.Fragment;
                 // The replacement navigation is posted rather than started inside this handler,
                 // after the current one is cancelled. It is skipped if the window began closing in
                 // between.
@@ -320,7 +320,7 @@ internal sealed class GameClient : Form
         {
             // Only the status code matters, so the body is not read; the 8-second client timeout
             // ends a hanging check as offline.
-            using (HttpResponseMessage response = await http.GetAsync("https://game-server.example/api/health", HttpCompletionOption.ResponseHeadersRead))
+            using (HttpResponseMessage response = await http.GetAsync(Program.ServerAddress + "/api/health", HttpCompletionOption.ResponseHeadersRead))
             {
                 if (closing) { return; }
                 SetConnection(response.IsSuccessStatusCode ? "Online · Connected to the game server" : "Server unavailable. Select Reconnect.", response.IsSuccessStatusCode);
