@@ -118,6 +118,7 @@ internal sealed class GameClient : Form
         Controls.Add(game);
         Controls.Add(failure);
         Controls.Add(status);
+        Controls.Add(menu);
         menu.Visible = false;
         pulse.Interval = 30000;
         pulse.Tick += async (s, e) => await CheckServerAsync();

@@ -17,17 +17,20 @@ public class ClientTests
 {
     private const string Online = "Online · Connected to the game server";
 
+    // The client's profile folder lies under a temporary folder for the whole run.
+    static ClientTests()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "GameClient.Tests-" + Guid.NewGuid())).FullName);
+    }
+
     [Fact]
     public void StartLoadsHomeAndReadsOnline()
     {
-        using (Server server = new Server())
+        Run(async (client, server) =>
         {
-            Run(server.Address, async client =>
-            {
-                client.Show();
-                await Until(() => View(client).Source == Program.GameAddress("#home") && Connection(client).Text == Online);
-            });
-        }
+            client.Show();
+            await Until(() => View(client).Source == Program.GameAddress("#home") && Connection(client).Text == Online);
+        });
     }
 
     [Fact]
@@ -47,16 +50,162 @@ public class ClientTests
         Assert.False(Program.TrySceneMessage(Program.GameAddress("#home"), "{scene", out desired));
     }
 
-    // Runs each test on the one UI thread with a GameClient made as Main makes it, pointed at server.
-    private static void Run(string server, Func<GameClient, Task> test)
+    [Fact]
+    public void SectionShortcutsLoadTheirPage()
     {
-        Environment.SetEnvironmentVariable("GAME_SERVER", server);
-        Ui.Run(async () =>
+        Run(async (client, server) =>
         {
-            GameClient client = new GameClient();
-            try { await test(client); }
-            finally { client.Close(); }
+            Key(client, Keys.Alt | Keys.E);
+            client.Show();
+            await Until(() => View(client) != null && View(client).Source == Program.GameAddress("#dungeons"));
+            Key(client, Keys.Alt | Keys.H);
+            Assert.Equal(Program.GameAddress("#home"), View(client).Source);
         });
+    }
+
+    [Fact]
+    public void StatusFollowsHealthAndReconnectReloads()
+    {
+        Run(async (client, server) =>
+        {
+            server.Health = 503;
+            client.Show();
+            await Until(() => Connection(client).Text == "Server unavailable. Select Reconnect." && server.Pages == 1);
+            server.Health = 200;
+            Key(client, Keys.Control | Keys.R);
+            await Until(() => Connection(client).Text == Online && server.Pages == 2);
+        });
+    }
+
+    [Fact]
+    public void NothingListeningReadsOfflineAndInterrupted()
+    {
+        Run(async (client, server) =>
+        {
+            server.Dispose();
+            List<string> texts = new List<string>();
+            Connection(client).TextChanged += (s, e) => texts.Add(Connection(client).Text);
+            client.Show();
+            await Until(() => texts.Contains("Offline · Check your connection, then select Reconnect.") && texts.Contains("Connection interrupted. Select Reconnect. (CannotConnect)"));
+        });
+    }
+
+    [Fact]
+    public void FullScreenFollowsPageUntilF11()
+    {
+        Run(async (client, server) =>
+        {
+            await Start(client);
+            Rectangle bounds = client.Bounds;
+            FormWindowState state = client.WindowState;
+            Action<bool> assertFullScreen = full =>
+            {
+                    Assert.Equal(full ? FormBorderStyle.None : FormBorderStyle.Sizable, client.FormBorderStyle);
+                Assert.Equal(!full, Field<StatusStrip>(client, "status").Visible);
+                Assert.Equal(full ? Screen.FromControl(client).Bounds : bounds, client.Bounds);
+                if (!full) { Assert.Equal(state, client.WindowState); }
+            };
+            Action<string> scene = name => Raise(client, "WebMessageReceived", new CoreWebView2WebMessageReceivedEventArgs { Source = Program.GameAddress("#home"), WebMessageAsJson = "{\"scene\":\"" + name + "\"}" });
+            scene("battle");
+            assertFullScreen(true);
+            scene("town");
+            assertFullScreen(false);
+            View(client).ContainsFullScreenElement = true;
+            Raise(client, "ContainsFullScreenElementChanged", EventArgs.Empty);
+            assertFullScreen(true);
+            View(client).ContainsFullScreenElement = false;
+            Raise(client, "ContainsFullScreenElementChanged", EventArgs.Empty);
+            assertFullScreen(false);
+            // F11 is posted, and a second press within 300 ms of the first is dropped.
+            Key(client, Keys.F11);
+            await Until(() => Field<bool>(client, "fullScreen"));
+            scene("town");
+            assertFullScreen(true);
+            await Task.Delay(300);
+            Key(client, Keys.F11);
+            await Until(() => !Field<bool>(client, "fullScreen"));
+            scene("battle");
+            assertFullScreen(false);
+        });
+    }
+
+    [Fact]
+    public void NavigationRules()
+    {
+        Run(async (client, server) =>
+        {
+            await Start(client);
+            View(client).Navigate(server.Address + "/?x=1#home");
+            await Until(() => View(client).Source == server.Address + "/client.html?app=desktop&x=1#home");
+            View(client).Navigate("https://elsewhere.example/");
+            Assert.Equal(server.Address + "/client.html?app=desktop&x=1#home", View(client).Source);
+            CoreWebView2NewWindowRequestedEventArgs popup = new CoreWebView2NewWindowRequestedEventArgs { Uri = Program.GameAddress("#staff") };
+            Raise(client, "NewWindowRequested", popup);
+            Assert.True(popup.Handled);
+            Assert.Equal(Program.GameAddress("#staff"), View(client).Source);
+        });
+    }
+
+    [Fact]
+    public void PageLimits()
+    {
+        Run(async (client, server) =>
+        {
+            await Start(client);
+            CoreWebView2PermissionRequestedEventArgs permission = new CoreWebView2PermissionRequestedEventArgs();
+            Raise(client, "PermissionRequested", permission);
+            Assert.Equal(CoreWebView2PermissionState.Deny, permission.State);
+            CoreWebView2DownloadStartingEventArgs download = new CoreWebView2DownloadStartingEventArgs();
+            Raise(client, "DownloadStarting", download);
+            Assert.True(download.Cancel && download.Handled);
+            Assert.Equal("Use your browser for downloads.", Connection(client).Text);
+            Raise(client, "ProcessFailed", new CoreWebView2ProcessFailedEventArgs());
+            Assert.Equal("Game renderer stopped. Select Reconnect to try again.", Connection(client).Text);
+        });
+    }
+
+    [Fact]
+    public void StartupFailureOffersTryAgain()
+    {
+        // A file where the profile's parent folder belongs keeps the folder from being created.
+        string blocker = Path.GetDirectoryName(Program.ProfileDirectory);
+        if (Directory.Exists(blocker)) { Directory.Delete(blocker, true); }
+        File.WriteAllText(blocker, "");
+        Run(async (client, server) =>
+        {
+            client.Show();
+            await Until(() => Field<Panel>(client, "failure").Visible);
+            Assert.Contains("The game window could not start.", Field<Label>(client, "failureMessage").Text);
+            Assert.True(Field<StatusStrip>(client, "status").Visible);
+            Assert.Equal("Client needs attention", Connection(client).Text);
+            Button[] buttons = Field<Panel>(client, "failure").Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().ToArray();
+            Assert.Equal(new[] { "Try again", "Get Microsoft WebView2" }, buttons.Select(b => b.Text));
+            File.Delete(blocker);
+            buttons[0].PerformClick();
+            await Until(() => View(client) != null && View(client).Source == Program.GameAddress("#home") && !Field<Panel>(client, "failure").Visible && Field<WebView2>(client, "game").Visible);
+        });
+    }
+
+    // Runs a test on the one UI thread with a GameClient made as Main makes it, pointed at a server
+    // of the test's own.
+    private static void Run(Func<GameClient, Server, Task> test)
+    {
+        using (Server server = new Server())
+        {
+            Environment.SetEnvironmentVariable("GAME_SERVER", server.Address);
+            Ui.Run(async () =>
+            {
+                GameClient client = new GameClient();
+                try { await test(client, server); }
+                finally { client.Close(); }
+            });
+        }
+    }
+
+    private static async Task Start(GameClient client)
+    {
+        client.Show();
+        await Until(() => View(client) != null && View(client).Source != null);
     }
 
     private static async Task Until(Func<bool> condition)
@@ -89,28 +238,23 @@ public class ClientTests
     // A key through the form's own key handling.
     private static void Key(GameClient client, Keys keys)
     {
-        typeof(GameClient).GetMethod("ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(client, new object[] { Message.Create(IntPtr.Zero, 0x100, IntPtr.Zero, IntPtr.Zero), keys });
-    }
-
-    private static string FreeAddress()
-    {
-        TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return "http://127.0.0.1:" + port;
+        typeof(GameClient).GetMethod("ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(client, new object[] { Message.Create(client.Handle, 0x100, IntPtr.Zero, IntPtr.Zero), keys });
     }
 
     // The game server's part on 127.0.0.1: pages answer 200, /api/health answers Health.
     private sealed class Server : IDisposable
     {
         private readonly HttpListener listener = new HttpListener();
-        internal readonly string Address = FreeAddress();
+        internal readonly string Address;
         internal volatile int Health = 200;
         internal int Pages;
 
         internal Server()
         {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Address = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
             listener.Prefixes.Add(Address + "/");
             listener.Start();
             Task.Run(async () =>
@@ -140,7 +284,6 @@ public class ClientTests
 
         private static SynchronizationContext Start()
         {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "GameClient.Tests-" + Guid.NewGuid()));
             TaskCompletionSource<SynchronizationContext> ready = new TaskCompletionSource<SynchronizationContext>();
             Thread thread = new Thread(() =>
             {
