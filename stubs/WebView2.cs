@@ -119,14 +119,15 @@ namespace Microsoft.Web.WebView2.Core
             Settings = new CoreWebView2Settings();
         }
 
+        public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
+        public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
+
         // The page's own events: with no page script, nothing here raises them.
 #pragma warning disable 0067
         public event EventHandler<CoreWebView2PermissionRequestedEventArgs> PermissionRequested;
         public event EventHandler<CoreWebView2DownloadStartingEventArgs> DownloadStarting;
         public event EventHandler<object> ContainsFullScreenElementChanged;
         public event EventHandler<CoreWebView2WebMessageReceivedEventArgs> WebMessageReceived;
-        public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
-        public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
         public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested;
         public event EventHandler<CoreWebView2ProcessFailedEventArgs> ProcessFailed;
 #pragma warning restore 0067
@@ -161,7 +162,6 @@ namespace Microsoft.Web.WebView2.Core
         private async void Load(string uri)
         {
             CoreWebView2NavigationCompletedEventArgs completed = new CoreWebView2NavigationCompletedEventArgs();
-            view.Text = uri + "\r\n\r\nConnecting...";
             try
             {
                 using (HttpResponseMessage response = await http.GetAsync(uri))
