@@ -386,9 +386,9 @@ internal sealed class GameClient : Form
 
         if (enter)
         {
-            // Bounds and state are saved before the state is forced to Normal, because a maximized
-            // form ignores a new Bounds. Leaving restores them in reverse order.
-            windowBounds = Bounds;
+            // The normal bounds and state are saved before the state is forced to Normal, because a
+            // maximized form ignores a new Bounds. Leaving restores them in reverse order.
+            windowBounds = WindowState == FormWindowState.Normal ? Bounds : RestoreBounds;
             previousWindowState = WindowState;
             WindowState = FormWindowState.Normal;
             FormBorderStyle = FormBorderStyle.None;
