@@ -100,7 +100,7 @@ public class ClientTests
             FormWindowState state = client.WindowState;
             Action<bool> assertFullScreen = full =>
             {
-                    Assert.Equal(full ? FormBorderStyle.None : FormBorderStyle.Sizable, client.FormBorderStyle);
+                Assert.Equal(full ? FormBorderStyle.None : FormBorderStyle.Sizable, client.FormBorderStyle);
                 Assert.Equal(!full, Field<StatusStrip>(client, "status").Visible);
                 Assert.Equal(full ? Screen.FromControl(client).Bounds : bounds, client.Bounds);
                 if (!full) { Assert.Equal(state, client.WindowState); }
