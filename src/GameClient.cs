@@ -57,9 +57,8 @@ internal sealed class GameClient : Form
         menu.Items.Add(Item("Map editor", "#world-editor", Keys.None));
         menu.Items.Add(Item("Staff", "#staff", Keys.None));
         ToolStripMenuItem window = new ToolStripMenuItem("Window");
-        ToolStripMenuItem fullScreenItem;
         window.DropDownItems.Add(new ToolStripMenuItem("Reconnect", null, async (s, e) => await ReconnectAsync()) { ShortcutKeys = Keys.Control | Keys.R });
-        window.DropDownItems.Add(fullScreenItem = new ToolStripMenuItem("Full screen", null, (s, e) => ToggleFullScreen()) { ShortcutKeys = Keys.F11 });
+        window.DropDownItems.Add(new ToolStripMenuItem("Full screen", null, (s, e) => ToggleFullScreen()) { ShortcutKeys = Keys.F11 });
         window.DropDownItems.Add(new ToolStripSeparator());
         window.DropDownItems.Add(new ToolStripMenuItem("About this client", null, (s, e) => MessageBox.Show("Pokemon Mystery Dungeon Online\r\nDesktop client 1.1\r\n\r\nConnects directly to the online game server.\r\nYour sign-in stays in this client's own Windows profile.\r\n\r\nBattles enter full screen automatically.\r\nF11: choose full screen or windowed mode\r\nMenu: leave battle focus\r\nCtrl+R: reconnect\r\n\r\nhttps://game-server.example", "About the client", MessageBoxButtons.OK, MessageBoxIcon.Information)));
         window.DropDownItems.Add(new ToolStripMenuItem("Exit", null, (s, e) => Close()));
