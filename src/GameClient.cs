@@ -146,9 +146,9 @@ internal sealed class GameClient : Form
         {
             // Throws WebView2RuntimeNotFoundException when no runtime is installed, which routes
             // to the install message below before any profile folder or environment is created.
-            _ = Microsoft.Web.WebView2.Core.CoreWebView2Environment.GetAvailableBrowserVersionString(null);
+            _ = CoreWebView2Environment.GetAvailableBrowserVersionString(null);
             Directory.CreateDirectory(Program.ProfileDirectory);
-            CoreWebView2Environment environment = await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(null, Program.ProfileDirectory, null);
+            CoreWebView2Environment environment = await CoreWebView2Environment.CreateAsync(null, Program.ProfileDirectory, null);
             // Each await can finish after the form started closing, so the flag is checked again
             // before touching the control.
             if (closing) { return; }
